@@ -12,15 +12,11 @@ namespace Kingdee.K3.FIN.ER.App.Report
     using Kingdee.BOS.Contracts.Report;
     using Kingdee.BOS.Core.Report;
     using Kingdee.BOS.Core.CommonFilter;
-    using Kingdee.BOS.Core.Const;
-    using Kingdee.BOS.Core.Enums.BOSEnums;
+    using static Kingdee.BOS.Core.Enums.BOSEnums;
     using Kingdee.BOS.Core.List;
     using Kingdee.BOS.Core.Metadata;
     using Kingdee.BOS.Core.SqlBuilder;
-    using Kingdee.BOS.Orm;
     using Kingdee.BOS.Orm.DataEntity;
-    using Kingdee.BOS.Orm.Metadata.DataEntity;
-    using Kingdee.BOS.Orm.Metadata.EntityElement;
     using Kingdee.BOS.Util;
     using Kingdee.BOS.Resource;
 

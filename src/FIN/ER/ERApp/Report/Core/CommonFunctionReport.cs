@@ -7,7 +7,6 @@ using Kingdee.BOS.Util;
 using Kingdee.K3.FIN.App.Core;
 using System.Data;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.App.Data;
 
 namespace Kingdee.K3.FIN.ER.App.Report

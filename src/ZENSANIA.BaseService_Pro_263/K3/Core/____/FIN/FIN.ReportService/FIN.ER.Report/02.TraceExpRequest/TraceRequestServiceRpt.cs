@@ -170,7 +170,7 @@ namespace Kingdee.K3.FIN.ER.App.Report {
         /// 费用报销数据SQL
         /// </summary>
         private string GetExpenseReimbTypeSql() {
-            string strSql = @"select 0 AS FOrgID ,' ' AS FTOCONTACTUNIT,0 AS FCurrencyID,' ' AS FBILLTYPEID,' ' AS FBILLNO,' ' AS FDATE,0 AS FExpenseItemID,
+            string strSql = @"select 0 AS FID,0 AS FDEPTID,' ' AS FFORMID,0 AS FOrgID ,' ' AS FTOCONTACTUNIT,0 AS FCurrencyID,' ' AS FBILLTYPEID,' ' AS FBILLNO,' ' AS FDATE,0 AS FExpenseItemID,
                     0 AS FBorrowAmount,0 AS FReimbAmount,
                     0 AS FRefundAmount,0 AS FOffsetAmount
                     from T_ER_ExpenseRequest where FID=0  ";

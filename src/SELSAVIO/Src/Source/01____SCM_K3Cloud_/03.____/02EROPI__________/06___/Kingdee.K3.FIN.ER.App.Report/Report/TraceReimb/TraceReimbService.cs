@@ -4,21 +4,17 @@ using System.Linq;
 using System.Text;
 using Kingdee.BOS;
 using Kingdee.BOS.Core.List;
-using Kingdee.BOS.Core.List.PlugIn.Args;
 using Kingdee.BOS.Core.Enums;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Report;
-using Kingdee.BOS.Core.Report.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Contracts.Report;
-using Kingdee.BOS.Core.Currency;
 using Kingdee.K3.FIN.App.Core;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Util;
 using System.ComponentModel;
-using Kingdee.BOS.Core.Session;
 using Kingdee.BOS.Contracts;
 
 namespace Kingdee.K3.FIN.ER.App.Report
