@@ -524,7 +524,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
             StringBuilder datebuilder2 = new StringBuilder();
             datebuilder2.AppendFormat("update {0} ", tmpTableName);
             datebuilder2.AppendLine(" set ");
-            datebuilder2.AppendLine(string.Format(" FTODAYS= ABS(DATEDIFF(dd,to_date('{0}'),FWarnDate)) ", warnDate.ToString("yyyy-MM-dd 23:59:59")));
+            datebuilder2.AppendLine(string.Format(" FTODAYS= ABS(DATEDIFF(dd,to_date('{0}'),FENDDATE)) ", warnDate.ToString("yyyy-MM-dd 23:59:59")));
             datebuilder2.AppendLine(string.Format(" where ABS(DATEDIFF(dd,to_date('{0}'),FWarnDate)) < {1} and FWarnDate<to_date('{0}') ", warnDate.ToString("yyyy-MM-dd 23:59:59"), earlierDate));
             DBUtils.Execute(this.Context, datebuilder2.ToString());
         }
