@@ -25,7 +25,8 @@ namespace ER.Report.Tests
             Assert.Equal(new[] { "[总部]", "", "04/06/2024" }, result.Titles.Select(t => t.Value));
             Assert.Equal("FEXPENSEORG,FEXPENSEDEPT,FCONTACTUNIT,FCURRENCY,FBILLTYPEID,FBILLNO,FREQUESTORGID,FREQUESTDEPTID,FPROPOSERID,FEXPENSEITEMID,FBEGINDATE,FENDDATE,FBORROWAMOUNT,FOVERDAYS,FTODAYS", string.Join(",", result.Columns));
             // FYSQ006 is repaid, FYSQ007 cancelled, FYSQ003 not audited, FYSQ004 no borrowing
-            Assert.Equal(new[] { "FYSQ001/办公费:900.00,1,0", "FYSQ001/差旅费:1500.00,1,0", "LSJK002/招待费:250.00,0,2", "LSJK001/办公费:1200.00,51,0" }, Bills(result));
+            Assert.Equal(Sorted("FYSQ001/办公费:900.00,1,0", "FYSQ001/差旅费:1500.00,1,0", "LSJK002/招待费:250.00,0,2", "LSJK001/办公费:1200.00,51,0"), Sorted(Bills(result)));
+            Assert.Equal(new[] { "FYSQ001", "FYSQ001", "LSJK002", "LSJK001" }, Column(result, "FBILLNO"));
             Assert.Equal(new object[] { "总部", "财务部", "张三", "人民币", "费用申请单", "张三" }, new[] { "FEXPENSEORG", "FEXPENSEDEPT", "FCONTACTUNIT", "FCURRENCY", "FBILLTYPEID", "FPROPOSERID" }.Select(k => result.Rows[0][k]));
             Assert.Equal(3850m, result.Totals["FBORROWAMOUNT"]);
         }

@@ -46,6 +46,12 @@ namespace ER.Report.Tests
             return result.Rows.Select(r => Convert.ToString(r[key])).ToArray();
         }
 
+        /// <summary>Rows in ordinal order, where the report's own order leaves ties</summary>
+        protected static string[] Sorted(params string[] items)
+        {
+            return items.OrderBy(i => i, StringComparer.Ordinal).ToArray();
+        }
+
         protected static decimal Amount(DynamicObject row, string key)
         {
             return Convert.ToDecimal(row[key]);

@@ -558,8 +558,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
 			else
 			{
 				strSort = strSort.Replace("FCOSTORGID", "orgl.FNAME");
-				strSort = strSort.Replace("FCONTACTUNIT", "vconl.FNAME");
-				strSort = strSort.Replace("FEXPID", "bepl.FNAME");
+				strSort = strSort.Replace("FTOCONTACTUNIT", "vconl.FNAME");
+				strSort = strSort.Replace("FEXPENSEITEMID", "bepl.FNAME");
 				strSort = strSort.Replace("FCURRENCYID", "crl.FNAME");
 				strSort = strSort.Replace("FPayAmtForHisBorrow", "TEMP.FPayAmtForHisBorrow");
 				strSort = strSort.Replace("FPayAmtForRequest", "TEMP.FPayAmtForRequest");
