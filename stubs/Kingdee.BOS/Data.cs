@@ -117,6 +117,7 @@ namespace Kingdee.BOS.App.Data
         }
     }
 
+    /// <summary>Each statement commits on its own here; the scope only marks where the plug-in wants one.</summary>
     public class KDTransactionScope : IDisposable
     {
         public KDTransactionScope(TransactionScopeOption option)

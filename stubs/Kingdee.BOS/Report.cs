@@ -85,7 +85,6 @@ namespace Kingdee.BOS.Core.List
         public string FieldName { get; set; }
         public LocaleValue Caption { get; set; }
         public SqlStorageType ColType { get; set; }
-        public bool Visible { get; set; } = true;
         public int ColIndex { get; set; }
         public int Width { get; set; }
 
@@ -108,7 +107,6 @@ namespace Kingdee.BOS.Core.List
         {
             ListHeader child = AddChild(fieldName, caption);
             child.ColType = colType;
-            child.Visible = visible;
             return child;
         }
 
@@ -162,11 +160,9 @@ namespace Kingdee.BOS.Core.Report
         public SummaryField(string key, Enums.BOSEnums.Enu_SummaryType summaryType)
         {
             Key = key;
-            SummaryType = summaryType;
         }
 
         public string Key { get; }
-        public Enums.BOSEnums.Enu_SummaryType SummaryType { get; }
     }
 
     public class DecimalControlField
