@@ -65,7 +65,8 @@ namespace ReportHost
             JsonElement drillRow;
             if (request.TryGetProperty("drillRow", out drillRow))
             {
-                Dictionary<string, object> row = result.Rows[drillRow.GetInt32() - 1].Keys.ToDictionary(k => k.ToLowerInvariant(), k => result.Rows[drillRow.GetInt32() - 1][k]);
+                DynamicObject parentRow = result.Rows[drillRow.GetInt32() - 1];
+                Dictionary<string, object> row = parentRow.Keys.ToDictionary(k => k.ToLowerInvariant(), k => parentRow[k]);
                 RptParams detailParams = new RptParams { FilterParameter = new FilterParameter { CustomFilter = parameter.CustomFilter } };
                 detailParams.CustomParams[KeyConst.PARENTREPORTFILTER_KEY] = parameter;
                 detailParams.CustomParams[KeyConst.PARENTREPORTCURRENTROW_KEY] = row;
