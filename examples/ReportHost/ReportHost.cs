@@ -104,7 +104,7 @@ namespace ReportHost
                 {
                     if (row[field.ByDecimalControlFieldName] != null)
                     {
-                        row[field.ByDecimalControlFieldName] = Math.Round(Convert.ToDecimal(row[field.ByDecimalControlFieldName]), Convert.ToInt32(row[field.DecimalControlFieldName] ?? 0));
+                        row[field.ByDecimalControlFieldName] = Math.Round(Convert.ToDecimal(row[field.ByDecimalControlFieldName]), Convert.ToInt32(row[field.DecimalControlFieldName] ?? 0), MidpointRounding.AwayFromZero);
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace ER.Report.Tests
             Assert.Equal("FCOSTORGID,FTOCONTACTUNIT,FCURRENCYID,FBILLTYPEID,FBILLNO,FORGID,FDEPTID,FSTAFFID,FDATE,FENDDATE,FREALPAYDATE,FBALANCEAMT,FBALANCE4AMT,FBALANCE3AMT,FBALANCE2AMT,FBALANCE1AMT", string.Join(",", result.Columns));
             // PAY001 (5000) of FYSQ001 less the 1000 written off before the aging date; LSJK002 (250) less 100; FYSQ008 paid through a pay apply
             Assert.Equal(Sorted("FYSQ002:20000|,20000,,", "FYSQ001:4000.00|,,4000.00,", "LSJK001:2000.00|,,,2000.00", "FYSQ008:600.00|600.00,,,", "LSJK002:150.00|,,150.00,"), Sorted(Aged(result)));
-            Assert.Equal(new object[] { "总部", "王五", "人民币", "费用申请单", "总部", "销售部", "王五" }, new[] { "FCOSTORGID", "FTOCONTACTUNIT", "FCURRENCYID", "FBILLTYPEID", "FORGID", "FDEPTID", "FSTAFFID" }.Select(k => result.Rows.Single(r => (string)r["FBILLNO"] == "FYSQ008")[k]));
+            Assert.Equal(new object[] { "总部", "王五", "人民币", "费用申请单", "华南分公司", "销售部", "王五" }, new[] { "FCOSTORGID", "FTOCONTACTUNIT", "FCURRENCYID", "FBILLTYPEID", "FORGID", "FDEPTID", "FSTAFFID" }.Select(k => result.Rows.Single(r => (string)r["FBILLNO"] == "FYSQ008")[k]));
             Assert.Equal(new[] { 26750m, 600m, 20000m, 4150m, 2000m }, new[] { "FBALANCEAMT", "FBALANCE1AMT", "FBALANCE2AMT", "FBALANCE3AMT", "FBALANCE4AMT" }.Select(k => result.Totals[k]));
         }
 

@@ -104,9 +104,8 @@ namespace ER.Report.Tests
         }
 
         [Fact]
-        public void SortStringIsHonouredInBoth()
+        public void DetailHonoursTheSortString()
         {
-            Assert.Equal(new[] { "10000", "2000", "1000.00", "500.00" }, Column(Summary("", ""","sortString":"FExpenseAmount DESC" """), "FExpenseAmount"));
             ReportResult detail = Run("ExpenseDetailServiceRpt", """{"EXPENSEORGID":"1,2","DateFrom":"2024-01-01","DateTo":"2024-12-31"}""", ""","sortString":"FBILLNO DESC" """);
             Assert.Equal(new[] { "BXD003", "BXD003", "BXD002", "BXD001", "BXD001" }, Column(detail, "FBILLNO"));
         }

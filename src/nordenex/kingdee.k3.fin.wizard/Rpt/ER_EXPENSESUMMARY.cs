@@ -196,7 +196,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
             strSql.AppendFormat(" select {0} crl.fname as FCurrency, ", GetSelectField());
             strSql.AppendFormat(" sum(temp.FTaxSubmitAmt) as FTaxSubmitAmt,sum(temp.FTaxAmt) as FTaxAmt,sum(temp.FExpenseAmount) as FExpenseAmount,sum(temp.FExpSubmitAmount) as FExpSubmitAmount,sum(temp.FExpenseAccrualAmount) as FExpenseAccrualAmount,'1' AS DATATYPE,f.FAMOUNTDIGITS AS FDIGITS,  ");
-            strSql.AppendFormat("{0}", string.Format(KSQL_SEQ, GetSortRowsString()));
+            strSql.AppendFormat("{0}", string.Format(KSQL_SEQ, GetGroupBy()));
             strSql.AppendFormat(" into {0} ", tableName);
             strSql.AppendFormat(" from {0} temp ", strExpenseTempTable);
             strSql.AppendFormat(" left join t_org_organizations_l orgl on orgl.forgid=temp.fexpenseorgid and orgl.flocaleid='{0}' ", LocaleId); //组织
@@ -296,34 +296,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
                 return sFields + ",";
             }
             return sFields;
-        }
-
-        /// <summary>
-        /// 获取排序字符串，未指定时按分组字段排序
-        /// </summary>
-        /// <returns>排序字段串</returns>
-        private string GetSortRowsString()
-        {
-            string strSort = this.filter.FilterParameter.SortString;
-            if (string.IsNullOrWhiteSpace(strSort))
-            {
-                return GetGroupBy();
-            }
-            strSort = strSort.Replace("FExpenseOrg", "orgl.FNAME");
-            strSort = strSort.Replace("FCostDeptName", "deptl.FNAME");
-            strSort = strSort.Replace("FParentIDName", "deptpl.FNAME");
-            strSort = strSort.Replace("FCostProduct", "bml.fname");
-            strSort = strSort.Replace("FContactUnit", "vconl.FNAME");
-            strSort = strSort.Replace("FExpName", "bepl.FNAME");
-            strSort = strSort.Replace("FCurrency", "crl.FNAME");
-            strSort = strSort.Replace("FTravelType", "TVL.FNAME");
-            strSort = strSort.Replace("FDeductionType", "TENUML.FCAPTION");
-            strSort = strSort.Replace("FTaxSubmitAmt", "sum(temp.FTaxSubmitAmt)");
-            strSort = strSort.Replace("FTaxAmt", "sum(temp.FTaxAmt)");
-            strSort = strSort.Replace("FExpenseAmount", "sum(temp.FExpenseAmount)");
-            strSort = strSort.Replace("FExpSubmitAmount", "sum(temp.FExpSubmitAmount)");
-            strSort = strSort.Replace("FExpenseAccrualAmount", "sum(temp.FExpenseAccrualAmount)");
-            return strSort;
         }
 
         /// <summary>
