@@ -76,6 +76,7 @@ namespace ER.Report.Tests
             Assert.Contains("总部/销售部/差旅费:400.00", Groups(Summary(""","FIsIncludeUnAduitDate":true """)));
             Assert.Equal(new[] { "华南分公司/市场部/办公费:100.00", "总部/财务部/办公费:-100.00" }, Groups(Summary(""","IsHaveExpTransfer":true,"EXPIDFrom":{"Id":302,"Number":"EX02","Name":"办公费"},"EXPIDTo":{"Id":302,"Number":"EX02","Name":"办公费"} """)).Where(g => !g.EndsWith("500.00")));
             Assert.Equal(new[] { "华南分公司/市场部/差旅费:10000", "华南分公司/财务部/招待费:2000" }, Groups(Summary("", ""","filterString":"FCurrency = '日元'" """)));
+            Assert.Equal(new[] { "华南分公司/财务部/招待费:2000", "总部/财务部/办公费:500.00" }, Groups(Summary("", ""","filterString":"FCostDeptName = '财务部' AND FParentIDName IS NULL" """)));
         }
 
         [Fact]
@@ -104,10 +105,18 @@ namespace ER.Report.Tests
         }
 
         [Fact]
-        public void DetailHonoursTheSortString()
+        public void DetailHonoursTheSortAndFilterStrings()
         {
-            ReportResult detail = Run("ExpenseDetailServiceRpt", """{"EXPENSEORGID":"1,2","DateFrom":"2024-01-01","DateTo":"2024-12-31"}""", ""","sortString":"FBILLNO DESC" """);
+            string filter = """{"EXPENSEORGID":"1,2","DateFrom":"2024-01-01","DateTo":"2024-12-31"}""";
+            ReportResult detail = Run("ExpenseDetailServiceRpt", filter, ""","sortString":"FBILLNO DESC" """);
             Assert.Equal(new[] { "BXD003", "BXD003", "BXD002", "BXD001", "BXD001" }, Column(detail, "FBILLNO"));
+
+            detail = Run("ExpenseDetailServiceRpt", filter, ""","sortString":"FParentIDName DESC,FCostDeptName DESC,FBILLNO" """);
+            Assert.Equal(new[] { "销售一组", "财务部", "财务部", "财务部", "市场部" }, Column(detail, "FCostDeptName"));
+            Assert.Equal(new[] { "BXD001", "BXD001", "BXD002", "BXD003", "BXD003" }, Column(detail, "FBILLNO"));
+
+            detail = Run("ExpenseDetailServiceRpt", filter, ""","filterString":"FCostDeptName = '财务部' AND FParentIDName IS NULL" """);
+            Assert.Equal(new[] { "BXD003", "BXD001", "BXD002" }, Column(detail, "FBILLNO"));
         }
     }
 }

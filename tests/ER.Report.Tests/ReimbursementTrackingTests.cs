@@ -31,8 +31,9 @@ namespace ER.Report.Tests
 
             ReportResult byPayment = TraceReimb("", "2");
             Assert.DoesNotContain("FCOSTDEPTID", byPayment.Columns);
-            Assert.Equal(Sorted(Amounts(byDepartment)), Sorted(Amounts(byPayment)));
-            Assert.Equal(850m, byPayment.Totals["FUNPAIDAMOUNT"]);
+            // pay bills add to the reimbursements: PAY001's borrow and PAY002's payment to 张三's travel, PAY004's to his office, PAY006's borrow for 王五
+            Assert.Equal(Sorted("张三/差旅费:50.00,5000.00,750.00,0.00,-5700.00", "张三/差旅费:1000.00,300.00,700.00,0.00,0.00", "张三/办公费:480.00,0.00,500.00,30.00,-50.00", "李四/办公费:800.00,0.00,0.00,0.00,800.00", "王五/招待费:0.00,600.00,0.00,0.00,-600.00"), Sorted(Amounts(byPayment)));
+            Assert.Equal(new[] { 2330m, 5900m, 1950m, 30m, -5550m }, new[] { "FEXPSUBMITAMOUNT", "FBORROWAMOUNT", "FPAYEDAMOUNT", "FOFFSETAMOUNT", "FUNPAIDAMOUNT" }.Select(k => byPayment.Totals[k]));
         }
 
         [Fact]

@@ -204,8 +204,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
             strSql.AppendFormat(" left join t_bd_department_l deptl on deptl.fdeptid=temp.fcostdeptid and deptl.flocaleid='{0}' ", LocaleId); //部门
             strSql.AppendLine(" left join T_BD_MATERIAL bm on bm.fmaterialid=temp.fcostproductid ");
             strSql.AppendFormat(" left join T_BD_MATERIAL_l bml on bml.fmaterialid=temp.fcostproductid and bml.flocaleid='{0}' ", LocaleId);//产品
-            strSql.Append(" left join V_FIN_CONTACTTYPE vcon on vcon.FITEMID=temp.fcontactunit ");
-            strSql.AppendFormat(" left join V_FIN_CONTACTTYPE_L vconl on vconl.FITEMID= vcon.FITEMID and vconl.flocaleid='{0}' ", LocaleId);//往来单位
+            strSql.Append(" left join V_FIN_CONTACTTYPE vcon on vcon.FITEMID=temp.fcontactunit and vcon.FFORMID=temp.FContactUnitType ");
+            strSql.AppendFormat(" left join V_FIN_CONTACTTYPE_L vconl on vconl.FITEMID= vcon.FITEMID and vconl.FFORMID=vcon.FFORMID and vconl.flocaleid='{0}' ", LocaleId);//往来单位
             strSql.Append(" left join T_BD_EXPENSE bep on bep.fexpid=temp.FExpenseItemId ");
             strSql.AppendFormat(" left join T_BD_EXPENSE_L bepl on bepl.fexpid=temp.FExpenseItemId and bepl.flocaleid='{0}' ", LocaleId);//费用项目
             strSql.AppendFormat(" LEFT JOIN T_BD_CURRENCY f ON  temp.fcurrencyid= f.FCURRENCYID ");
@@ -243,8 +243,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
             }
 
             strSqlFilter = strSqlFilter.Replace("FExpenseOrg", "orgl.FNAME");
-            strSqlFilter = strSqlFilter.Replace("FCostDept", "deptl.FNAME");
-            strSqlFilter = strSqlFilter.Replace("FParentID", "deptpl.FNAME");
+            strSqlFilter = strSqlFilter.Replace("FCostDeptName", "deptl.FNAME").Replace("FCostDept", "deptl.FNAME");
+            strSqlFilter = strSqlFilter.Replace("FParentIDName", "deptpl.FNAME").Replace("FParentID", "deptpl.FNAME");
             strSqlFilter = strSqlFilter.Replace("FCostProduct", "bml.fname");
             strSqlFilter = strSqlFilter.Replace("FContactUnitType", "vcon.FFORMID");
             strSqlFilter = strSqlFilter.Replace("FContactUnit", "vconl.FNAME");

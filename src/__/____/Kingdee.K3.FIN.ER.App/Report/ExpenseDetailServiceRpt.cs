@@ -246,8 +246,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
             sb.AppendFormat(" left join t_org_organizations_l orgl on orgl.forgid=temp.fexpenseorgid and orgl.flocaleid='{0}' ", LocaleId);
             sb.AppendFormat(" left join t_bd_department_l deptl on deptl.fdeptid=temp.fcostdeptid and deptl.flocaleid='{0}' ", LocaleId);
             sb.AppendFormat(" left join T_BD_MATERIAL_l bml on bml.fmaterialid=temp.fcostproductid and bml.flocaleid='{0}' ", LocaleId);
-            sb.AppendLine(" left join V_FIN_CONTACTTYPE vcon on vcon.FITEMID=temp.fcontactunit ");
-            sb.AppendFormat(" left join V_FIN_CONTACTTYPE_L vconl on vconl.FITEMID= vcon.FITEMID and vconl.flocaleid='{0}' ", LocaleId);
+            sb.AppendLine(" left join V_FIN_CONTACTTYPE vcon on vcon.FITEMID=temp.fcontactunit and vcon.FFORMID=temp.FCONTACTUNITTYPE ");
+            sb.AppendFormat(" left join V_FIN_CONTACTTYPE_L vconl on vconl.FITEMID= vcon.FITEMID and vconl.FFORMID=vcon.FFORMID and vconl.flocaleid='{0}' ", LocaleId);
             sb.AppendFormat(" left join T_BD_EXPENSE_L bepl on bepl.fexpid=temp.FExpenseItemId and bepl.flocaleid='{0}' ", LocaleId);
             sb.AppendLine(" LEFT JOIN T_BD_CURRENCY f ON  temp.fcurrencyid= f.FCURRENCYID ");
             sb.AppendFormat(" left join T_BD_CURRENCY_L crl on crl.fcurrencyid=temp.fcurrencyid and crl.flocaleid='{0}' ", LocaleId);
@@ -275,8 +275,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
             }
 
             strFilter = strFilter.Replace("FExpenseOrg", "orgl.FNAME");
-            strFilter = strFilter.Replace("FCostDept", "deptl.FNAME");
-            strFilter = strFilter.Replace("FParentID", "deptpl.FNAME");
+            strFilter = strFilter.Replace("FCostDeptName", "deptl.FNAME").Replace("FCostDept", "deptl.FNAME");
+            strFilter = strFilter.Replace("FParentIDName", "deptpl.FNAME").Replace("FParentID", "deptpl.FNAME");
             strFilter = strFilter.Replace("FCostProduct", "bml.fname");
             strFilter = strFilter.Replace("FContactUnitType", "vcon.FFORMID");
             strFilter = strFilter.Replace("FContactUnit", "vconl.FNAME");
@@ -340,8 +340,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
             else
             {
                 strSort = strSort.Replace("FExpenseOrg", "orgl.FNAME");
-                strSort = strSort.Replace("FCostDept", "deptl.FNAME");
-                strSort = strSort.Replace("FParentID", "deptpl.FNAME");
+                strSort = strSort.Replace("FCostDeptName", "deptl.FNAME").Replace("FCostDept", "deptl.FNAME");
+                strSort = strSort.Replace("FParentIDName", "deptpl.FNAME").Replace("FParentID", "deptpl.FNAME");
                 strSort = strSort.Replace("FCostProduct", "bml.fname");
                 strSort = strSort.Replace("FContactUnit", "vconl.FNAME");
                 strSort = strSort.Replace("FExpID", "bepl.FNAME");

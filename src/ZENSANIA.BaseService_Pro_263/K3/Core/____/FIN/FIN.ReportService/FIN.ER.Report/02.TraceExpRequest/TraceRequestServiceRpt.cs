@@ -23,6 +23,7 @@ namespace Kingdee.K3.FIN.ER.App.Report {
         private const string _traceReqTempTable = @"(
                                         FExpenseOrgId int NOT NULL DEFAULT(0),
                                         FContactUnit int NOT NULL DEFAULT(0),  
+                                        FContactUnitType varchar(36) NOT NULL DEFAULT(' '),
                                         FCurrencyId int NOT NULL DEFAULT(0),
                                         FBILLTYPEID  VARCHAR(36) NOT NULL DEFAULT(' '),
                                         FBILLNO   NVARCHAR(80) NOT NULL DEFAULT(' ') ,
@@ -157,12 +158,12 @@ namespace Kingdee.K3.FIN.ER.App.Report {
                 strUnionSql = GetExpenseReimbTypeSql();
             }
             builder.AppendFormat("Insert into {0}  ", tmpTableName);
-            builder.AppendLine("(FID,FExpenseOrgId,FContactUnit,FCurrencyId,FBILLTYPEID,FBILLNO,FDEPTID,FDate,FExpenseItemId,FFORMID,FHadPayBorrowAmount,FReimburseAmount,FRefundAmount,FOffsetAmount,FDataType) ");
-            builder.AppendLine(" select TEMP.FID,TEMP.FOrgID,TEMP.FTOCONTACTUNIT,TEMP.FCurrencyID,TEMP.FBILLTYPEID,TEMP.FBILLNO,TEMP.FDEPTID,TEMP.FDATE,TEMP.FExpenseItemID,TEMP.FFORMID,");
+            builder.AppendLine("(FID,FExpenseOrgId,FContactUnit,FContactUnitType,FCurrencyId,FBILLTYPEID,FBILLNO,FDEPTID,FDate,FExpenseItemId,FFORMID,FHadPayBorrowAmount,FReimburseAmount,FRefundAmount,FOffsetAmount,FDataType) ");
+            builder.AppendLine(" select TEMP.FID,TEMP.FOrgID,TEMP.FTOCONTACTUNIT,TEMP.FTOCONTACTUNITTYPE,TEMP.FCurrencyID,TEMP.FBILLTYPEID,TEMP.FBILLNO,TEMP.FDEPTID,TEMP.FDATE,TEMP.FExpenseItemID,TEMP.FFORMID,");
             builder.AppendLine(" SUM(isNull(TEMP.FBorrowAmount,0)) as FBorrowAmount,SUM(isNull(TEMP.FReimbAmount,0)) as FReimbAmount,");
             builder.AppendLine(" SUM(isNull(TEMP.FRefundAmount,0)) as FRefundAmount,SUM(isNull(TEMP.FOffsetAmount,0)) as FOffsetAmount,SUM(0) ");
             builder.AppendFormat(" from ({0}) TEMP ", strUnionSql);
-            builder.AppendLine(" group by TEMP.FID,TEMP.FOrgID,TEMP.FTOCONTACTUNIT,TEMP.FCurrencyID,TEMP.FExpenseItemID,TEMP.FBILLTYPEID,TEMP.FBILLNO,TEMP.FDEPTID,TEMP.FDATE,TEMP.FFORMID ");
+            builder.AppendLine(" group by TEMP.FID,TEMP.FOrgID,TEMP.FTOCONTACTUNIT,TEMP.FTOCONTACTUNITTYPE,TEMP.FCurrencyID,TEMP.FExpenseItemID,TEMP.FBILLTYPEID,TEMP.FBILLNO,TEMP.FDEPTID,TEMP.FDATE,TEMP.FFORMID ");
             DBUtils.ExecuteWithTime(this.Context, builder.ToString(), null, 1000);
         }
 
@@ -170,7 +171,7 @@ namespace Kingdee.K3.FIN.ER.App.Report {
         /// 费用报销数据SQL
         /// </summary>
         private string GetExpenseReimbTypeSql() {
-            string strSql = @"select 0 AS FID,0 AS FDEPTID,' ' AS FFORMID,0 AS FOrgID ,' ' AS FTOCONTACTUNIT,0 AS FCurrencyID,' ' AS FBILLTYPEID,' ' AS FBILLNO,' ' AS FDATE,0 AS FExpenseItemID,
+            string strSql = @"select 0 AS FID,0 AS FDEPTID,' ' AS FFORMID,0 AS FOrgID ,' ' AS FTOCONTACTUNIT,' ' AS FTOCONTACTUNITTYPE,0 AS FCurrencyID,' ' AS FBILLTYPEID,' ' AS FBILLNO,' ' AS FDATE,0 AS FExpenseItemID,
                     0 AS FBorrowAmount,0 AS FReimbAmount,
                     0 AS FRefundAmount,0 AS FOffsetAmount
                     from T_ER_ExpenseRequest where FID=0  ";
@@ -185,23 +186,23 @@ namespace Kingdee.K3.FIN.ER.App.Report {
         /// <param name="FDateTo">日期到</param>
         private string GetBrorrowExpenseTypeSql(string FContactUnitType, string FDateFrom, string FDateTo) {
             string strSql = string.Empty;
-            string usql1 = @"select REQH.FID, REQH.FCostOrgID AS FOrgID ,REQH.FTOCONTACTUNIT,REQH.FCurrencyID,REQH.FBILLTYPEID,REQH.FBILLNO,REQH.FDEPTID,REQH.FDATE,REQETRY.FExpenseItemID,REQH.FFORMID,
+            string usql1 = @"select REQH.FID, REQH.FCostOrgID AS FOrgID ,REQH.FTOCONTACTUNIT,REQH.FTOCONTACTUNITTYPE,REQH.FCurrencyID,REQH.FBILLTYPEID,REQH.FBILLNO,REQH.FDEPTID,REQH.FDATE,REQETRY.FExpenseItemID,REQH.FFORMID,
                     SUM(REQETRY.FActualBorrowAmount) AS FBorrowAmount,SUM(REQETRY.FReimburseAmount) AS FReimbAmount,
                     SUM(REQETRY.FRefundAmount) AS FRefundAmount,SUM(REQETRY.FOffsetAmount) AS FOffsetAmount
                     from T_ER_ExpenseRequestEntry REQETRY 
                     left join T_ER_ExpenseRequest REQH on REQETRY.fid=REQH.fid 
                     where REQH.Fdocumentstatus='C'  and REQH.Fisborrow='1' ";
             string usql2 = DataWhereSql("REQH.FTOCONTACTUNITTYPE", FContactUnitType, "REQH.FDATE", FDateFrom, "REQH.FDATE", FDateTo);
-            string usql3 = @" group by REQH.FID,REQH.FCostOrgID,REQH.FTOCONTACTUNIT,REQH.FCurrencyID,REQETRY.FExpenseItemID,REQH.FBILLTYPEID,REQH.FBILLNO,REQH.FDEPTID,REQH.FDATE ,REQH.FFORMID  
+            string usql3 = @" group by REQH.FID,REQH.FCostOrgID,REQH.FTOCONTACTUNIT,REQH.FTOCONTACTUNITTYPE,REQH.FCurrencyID,REQETRY.FExpenseItemID,REQH.FBILLTYPEID,REQH.FBILLNO,REQH.FDEPTID,REQH.FDATE ,REQH.FFORMID  
                     UNION ALL 
-                    select HS.FID, HS.FORGID  AS FOrgID ,HSERY.FCONTACTUNIT AS FTOCONTACTUNIT,HSERY.FCURRENCYID,HS.FBILLTYPEID,HS.FBILLNO,HSERY.FBORROWDEPTID AS FDEPTID,HSERY.FBORROWDATE AS FDATE ,HSERY.FEXPENSEITEMID,HS.FFORMID,
+                    select HS.FID, HS.FORGID  AS FOrgID ,HSERY.FCONTACTUNIT AS FTOCONTACTUNIT,HSERY.FCONTACTUNITTYPE AS FTOCONTACTUNITTYPE,HSERY.FCURRENCYID,HS.FBILLTYPEID,HS.FBILLNO,HSERY.FBORROWDEPTID AS FDEPTID,HSERY.FBORROWDATE AS FDATE ,HSERY.FEXPENSEITEMID,HS.FFORMID,
                     SUM(HSERY.FORGAMOUNT) AS FBorrowAmount,SUM(HSERY.FReimbAmount) AS FReimbAmount,
                     SUM(HSERY.FRefundAmount) AS FRefundAmount,SUM(HSERY.FOffsetAmount) AS FOffsetAmount
                     from T_ER_HISBORROWENTRY HSERY
                     left join T_ER_HISBORROW HS on HS.FID=HSERY.FID 
                     where HS.Fdocumentstatus='C' ";
             string usql4 = DataWhereSql("HSERY.FCONTACTUNITTYPE", FContactUnitType, "HS.FCREATEDATE", FDateFrom, "HS.FCREATEDATE", FDateTo);
-            string usql5 = @" group by HS.FID,HS.FORGID,HSERY.FCONTACTUNIT,HSERY.FCURRENCYID,HSERY.FEXPENSEITEMID,HS.FBILLTYPEID,HS.FBILLNO,HSERY.FBORROWDEPTID,HSERY.FBORROWDATE,HS.FFORMID   ";
+            string usql5 = @" group by HS.FID,HS.FORGID,HSERY.FCONTACTUNIT,HSERY.FCONTACTUNITTYPE,HSERY.FCURRENCYID,HSERY.FEXPENSEITEMID,HS.FBILLTYPEID,HS.FBILLNO,HSERY.FBORROWDEPTID,HSERY.FBORROWDATE,HS.FFORMID   ";
             strSql = usql1 + usql2 + usql3 + usql4 + usql5;
             return strSql;
         }
@@ -240,8 +241,8 @@ namespace Kingdee.K3.FIN.ER.App.Report {
             builder.AppendFormat(@"(FHadPayBorrowAmount-FReimburseAmount-FRefundAmount-FOffsetAmount) as FTurnOverAmount,'1' AS DATATYPE,f.FAMOUNTDIGITS AS FDIGITS,{0}", string.Format(KSQL_SEQ, orderBy));
             builder.AppendFormat("into {0} from {1} temp ", tableName, tmpAnalysisTblName);//SEQ为流水增加的列
             builder.AppendFormat(" left join t_org_organizations_l orgl on orgl.forgid=temp.FExpenseOrgId and orgl.flocaleid='{0}' ", LocaleId);
-            builder.Append(" left join V_FIN_CONTACTTYPE vcon on vcon.FITEMID=temp.FContactUnit ");
-            builder.AppendFormat(" left join V_FIN_CONTACTTYPE_L vconl on vconl.FITEMID= vcon.FITEMID and vconl.flocaleid='{0}' ", LocaleId);
+            builder.Append(" left join V_FIN_CONTACTTYPE vcon on vcon.FITEMID=temp.FContactUnit and vcon.FFORMID=temp.FContactUnitType ");
+            builder.AppendFormat(" left join V_FIN_CONTACTTYPE_L vconl on vconl.FITEMID= vcon.FITEMID and vconl.FFORMID=vcon.FFORMID and vconl.flocaleid='{0}' ", LocaleId);
             builder.AppendFormat(" left join T_BD_EXPENSE bep on bep.fexpid=temp.FExpenseItemId ");//费用项目组织无关
             builder.AppendFormat(" left join T_BD_EXPENSE_L bepl on bepl.fexpid=temp.FExpenseItemId and bepl.flocaleid='{0}' ", LocaleId);
             builder.AppendLine("LEFT JOIN T_BD_CURRENCY f ON  temp.fcurrencyid= f.FCURRENCYID ");

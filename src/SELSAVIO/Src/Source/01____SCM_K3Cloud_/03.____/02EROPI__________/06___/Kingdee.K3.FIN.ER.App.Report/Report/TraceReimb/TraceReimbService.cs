@@ -443,7 +443,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
                             AND LK.FSTABLENAME='T_ER_HISBORROWENTRY' )");
                 sbSql.AppendLine(DataWhereSql("B.FBORROWDATE", FDateFrom, "B.FBORROWDATE", FDateTo));
                 sbSql.AppendLine(") TEMP");
-                sbSql.AppendLine(@"WHERE TEMP.FEXPSUBMITAMOUNT<>0");
+                sbSql.AppendLine(@"WHERE TEMP.FEXPSUBMITAMOUNT<>0 OR TEMP.FBORROWAMOUNT<>0 OR TEMP.FPAYEDAMOUNT<>0");
                 #endregion
                 sbSql.AppendLine(
                 @"GROUP BY     TEMP.FCOSTORGID 
@@ -599,7 +599,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
             sbSql.AppendLine("LEFT JOIN T_BD_MATERIAL c ON TEMP.FPRODUCTID = c.FMATERIALID ");
             sbSql.AppendFormat("LEFT JOIN T_BD_MATERIAL_L FPRODUCTID ON TEMP.FPRODUCTID = FPRODUCTID.FMATERIALID AND FPRODUCTID.FLOCALEID = {0} ", localeId);
             sbSql.AppendLine("LEFT JOIN V_FIN_CONTACTTYPE d ON TEMP.FCONTACTUNITTYPE = d.FFORMID AND TEMP.FCONTACTUNIT= d.FITEMID");
-            sbSql.AppendFormat("LEFT JOIN V_FIN_CONTACTTYPE_L FCONTACTUNIT ON d.FITEMID = FCONTACTUNIT.FITEMID AND FCONTACTUNIT.FLOCALEID = {0} ", localeId);
+            sbSql.AppendFormat("LEFT JOIN V_FIN_CONTACTTYPE_L FCONTACTUNIT ON d.FITEMID = FCONTACTUNIT.FITEMID AND d.FFORMID = FCONTACTUNIT.FFORMID AND FCONTACTUNIT.FLOCALEID = {0} ", localeId);
             sbSql.AppendLine("LEFT JOIN T_BD_EXPENSE e ON TEMP.FEXPID=e.FEXPID ");
             sbSql.AppendFormat("LEFT JOIN T_BD_EXPENSE_L FEXPID ON FEXPID.FEXPID = TEMP.FEXPID AND FEXPID.FLOCALEID = {0} ", localeId);
             sbSql.AppendLine("LEFT JOIN T_BD_CURRENCY f ON TEMP.FCURRENCYID = f.FCURRENCYID ");
