@@ -69,7 +69,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
         /// <summary>
         /// TAB符
         /// </summary>
-        String TAB = $"\t";
+        String TAB = "\t";
         private string ksqlSeq;
         private string sCurrentOrgID;
         public override void Initialize()

@@ -39,7 +39,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
         public override ReportTitles GetReportTitles(IRptParams filter)
         {
             ReportTitles reportTitles = new ReportTitles();
-            var common = filter.FilterParameter.CustomFilter;
             ///判断如果是是从报表跳转过来的
             Dictionary<string, object> customParams = filter.CustomParams;
             if (!customParams.ContainsKey(KeyConst.PARENTREPORTCURRENTROW_KEY))
@@ -144,7 +143,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
         /// <param name="strExpenseTempTable"></param>
         private void ExportToTEmpTable(Context ctx, IRptParams filter, string strExpenseTempTable)
         {
-            var common = filter.FilterParameter.CustomFilter;
             this.queryExpenseSummaryParams = new QueryExpenseSummaryParams();
             string strOrgId = string.Empty;
             DateTime dtTemp = DateTime.MinValue;

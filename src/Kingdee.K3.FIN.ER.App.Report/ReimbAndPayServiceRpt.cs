@@ -466,7 +466,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
 			DateTime startDate = DateTime.MinValue;
 			startDate = Convert.ToDateTime(customParameter["FStartDate"]);
 			DateTime beginDate = DateTimeFormatUtils.IsValidDate(startDate) ? startDate : new DateTime(1800, 1, 1);
-			startDate = Convert.ToDateTime(customParameter["FStartDate"]);
 			startDate = Convert.ToDateTime(customParameter["FEndDate"]);
 			DateTime endDate = DateTimeFormatUtils.IsValidDate(startDate) ? startDate : new DateTime(9999, 12, 30);
 			if (!beginDate.Equals(""))

@@ -136,7 +136,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
         public override void BuilderReportSqlAndTempTable(IRptParams filter, string tableName)
         {
             string orderBy = filter.FilterParameter.SortString;
-            string filterStr = filter.FilterParameter.FilterString;
             DynamicObject filterObj = filter.FilterParameter.CustomFilter;
             if (filterObj == null)
             {
@@ -186,8 +185,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
         /// <returns></returns>
         private void GetExpenseReimbSql(string tmpTableName, IRptParams filter, DateTime FDateFrom, DateTime FDateTo)
         {
-            DynamicObject filterObj = filter.FilterParameter.CustomFilter;
-            int localeId = this.Context.UserLocale.LCID;
             StringBuilder sbSql = new StringBuilder();
             sbSql.AppendLine(string.Format("INSERT INTO {0} ", tmpTableName));
             sbSql.AppendLine(@"SELECT  TEMP.FCOSTORGID 
@@ -257,8 +254,6 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
         private void GetExpensePayReimbSql(string tmpTableName, IRptParams filter, DateTime FDateFrom, DateTime FDateTo)
         {
-            DynamicObject filterObj = filter.FilterParameter.CustomFilter;
-            int localeId = this.Context.UserLocale.LCID;
             StringBuilder sbSql = new StringBuilder();
             sbSql.AppendLine(string.Format("INSERT INTO {0} ", tmpTableName));
             sbSql.AppendLine(
