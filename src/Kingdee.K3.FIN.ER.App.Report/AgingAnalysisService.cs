@@ -144,14 +144,14 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
             string orgsID = string.Empty;
             string orgName = string.Empty;
-            string responseDeptName = string.Empty;
+            string affiliationName = string.Empty;
 
             orgsID = ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj["EXPENSEORGID"]) ? sCurrentOrgID : obj["EXPENSEORGID"].ToString();
             orgName = CommonFunctionReport.GetOrgsName(orgsID, this.Context);
-            responseDeptName = CommonFunctionReport.GetBaseDataName(obj, "Affiliation");
+            affiliationName = CommonFunctionReport.GetBaseDataName(obj, "Affiliation");
 
             rptTitle.AddTitle("FSettleOrg_H", orgName);
-            rptTitle.AddTitle("FAffiliation_H", responseDeptName);
+            rptTitle.AddTitle("FAffiliation_H", affiliationName);
             rptTitle.AddTitle("FDate_H", Convert.ToDateTime(obj["AgingDate"]).ToShortDateString());
             return rptTitle;
         }
@@ -770,12 +770,12 @@ namespace Kingdee.K3.FIN.ER.App.Report
             {
                 orgsID = sCurrentOrgID;
             }
-            var orgId = ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj["Affiliation_Id"]) ? 0 : Convert.ToInt64(obj["Affiliation_Id"]);
+            var affiliationId = ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj["Affiliation_Id"]) ? 0 : Convert.ToInt64(obj["Affiliation_Id"]);
             //获取所有下级组织
-            if (orgId != 0)
+            if (affiliationId != 0)
             {
                 var orgservice = ServiceHelper.GetService<IOrganizationService>();
-                var orgLs = orgservice.GetOrgsInAffiliation(this.Context, Convert.ToInt64(orgsID), orgId);
+                var orgLs = orgservice.GetOrgsInAffiliation(this.Context, Convert.ToInt64(orgsID), affiliationId);
                 var OrgPermissionList = CommonFunction.GetPermissionOrgIdList(this.Context, BusinessInfo.GetForm().Id, "6e44119a58cb4a8e86f6c385e14a17ad");
                 orgLs = orgLs.FindAll(o => OrgPermissionList.Contains(o)); 
                 tempStr.AppendFormat(" AND FCOSTORGID_M.FORGID in ({0})", string.Join(",", orgLs));
@@ -893,8 +893,8 @@ namespace Kingdee.K3.FIN.ER.App.Report
             }
             for (int i = 0; i < balColumnSetObjs.Count; i++)
             {
-                var plainStr = balColumnSetObjs[i]["Section"] as string;
-                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(plainStr))
+                var sectionName = balColumnSetObjs[i]["Section"] as string;
+                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(sectionName))
                 {
                     var days = Convert.ToInt32(balColumnSetObjs[i]["Days"]);
                     if (balanceDct.ContainsKey(i))
@@ -969,10 +969,10 @@ namespace Kingdee.K3.FIN.ER.App.Report
                 }
                 for (int i = balColumnList.Count - 1; i >= 0; i--)
                 {
-                    var plainStr = balColumnList[i]["Section"] as string;
-                    if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(plainStr))
+                    var sectionName = balColumnList[i]["Section"] as string;
+                    if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(sectionName))
                     {
-                        lh.AddChild($"FBALANCE{i + 1}AMT", new LocaleValue(plainStr, this.Context.UserLocale.LCID), SqlStorageType.SqlDecimal, true);
+                        lh.AddChild($"FBALANCE{i + 1}AMT", new LocaleValue(sectionName, this.Context.UserLocale.LCID), SqlStorageType.SqlDecimal, true);
                     }
                 }
             }

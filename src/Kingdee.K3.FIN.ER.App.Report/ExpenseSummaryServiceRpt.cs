@@ -332,13 +332,13 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
 
 
-        protected void AddFieldByColumnInfo(List<string> lstFields, string str1, string str2)
+        protected void AddFieldByColumnInfo(List<string> lstFields, string columnKey, string field)
         {
             foreach (ColumnField c in this.filter.FilterParameter.ColumnInfo)
             {
-                if (StringUtils.EqualsIgnoreCase(c.Key, str1))
+                if (StringUtils.EqualsIgnoreCase(c.Key, columnKey))
                 {
-                    lstFields.Add(str2);
+                    lstFields.Add(field);
                     break;
                 }
             }

@@ -219,22 +219,22 @@ namespace Kingdee.K3.FIN.ER.App.Report
 		/// <param name="header"></param>
 		private void LoadPayAmtColumn(ListHeader header)
 		{
-            ListHeader reimbAmount = header.AddChild();
-		    reimbAmount.FieldName = "FPayAmount";
-            reimbAmount.Caption = new LocaleValue(ResManager.LoadKDString("付款金额", "0033159000039649", SubSystemType.FI, new object[0]), this.LocaleId);
-		    reimbAmount.AddChild("FPayAmtForHisBorrow", new LocaleValue(ResManager.LoadKDString("历史借款", "0033159000023912", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			reimbAmount.AddChild("FPayAmtForRequest", new LocaleValue(ResManager.LoadKDString("申请单借款", "0033159000023913", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			reimbAmount.AddChild("FPayAmtForReimb", new LocaleValue(ResManager.LoadKDString("报销付款", "0033159000023914", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			reimbAmount.AddChild("FPayAmtForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（付款单）", "003830000023909", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
-			reimbAmount.AddChild("FRefundAmount", new LocaleValue(ResManager.LoadKDString("已退款金额", "003830000012394", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			reimbAmount.AddChild("FPayAmtForTotal", new LocaleValue(ResManager.LoadKDString("付款小计", "0033159000023915", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+            ListHeader payAmount = header.AddChild();
+		    payAmount.FieldName = "FPayAmount";
+            payAmount.Caption = new LocaleValue(ResManager.LoadKDString("付款金额", "0033159000039649", SubSystemType.FI, new object[0]), this.LocaleId);
+		    payAmount.AddChild("FPayAmtForHisBorrow", new LocaleValue(ResManager.LoadKDString("历史借款", "0033159000023912", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForRequest", new LocaleValue(ResManager.LoadKDString("申请单借款", "0033159000023913", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForReimb", new LocaleValue(ResManager.LoadKDString("报销付款", "0033159000023914", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（付款单）", "003830000023909", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+			payAmount.AddChild("FRefundAmount", new LocaleValue(ResManager.LoadKDString("已退款金额", "003830000012394", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForTotal", new LocaleValue(ResManager.LoadKDString("付款小计", "0033159000023915", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
 
-            ListHeader reimbAmount2 = header.AddChild();
-		    reimbAmount2.FieldName = "FreimbAmount";
-            reimbAmount2.Caption = new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI, new object[0]), this.LocaleId);
-			reimbAmount2.AddChild("FReimburseAmount", new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			reimbAmount2.AddChild("FReimbForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（报销单）", "0033159000023917", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
-			reimbAmount2.AddChild("FReimbAmtForTotal", new LocaleValue(ResManager.LoadKDString("报销小计", "0033159000023918", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+            ListHeader reimbAmount = header.AddChild();
+		    reimbAmount.FieldName = "FreimbAmount";
+            reimbAmount.Caption = new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI, new object[0]), this.LocaleId);
+			reimbAmount.AddChild("FReimburseAmount", new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			reimbAmount.AddChild("FReimbForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（报销单）", "0033159000023917", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+			reimbAmount.AddChild("FReimbAmtForTotal", new LocaleValue(ResManager.LoadKDString("报销小计", "0033159000023918", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
 		}
 
 		#region 临时表清洗数据
@@ -271,9 +271,9 @@ namespace Kingdee.K3.FIN.ER.App.Report
 		/// <summary>
 		/// 获取临时表清洗数据的SQL查询语句
 		/// </summary>
-		/// <param name="filterstring"></param>
+		/// <param name="filter"></param>
 		/// <returns></returns>
-		private string GetDataSql(IRptParams filterstring)
+		private string GetDataSql(IRptParams filter)
 		{
 			StringBuilder sSelect = new StringBuilder();
 			sSelect.Append(" SELECT 0 AS FENTRYID, B.FSETTLEORGID, B.FSETTLECUR AS FCURRENCYID, B.FCONTACTUNIT, A.FSRCCOSTID AS FCOSTID,B.FCONTACTUNITTYPE, A.FREALPAYAMOUNT AS FPayAmtForHisBorrow, ");
@@ -284,7 +284,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FSRCCOSTID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C' AND B.FSOURCESYSTEM = '5' "); //历史借款在应付单中占用
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 
@@ -297,7 +297,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
           INNER JOIN T_BD_EXPENSE F ON B.FEXPENSEITEMID = F.FEXPID
           WHERE A.FDOCUMENTSTATUS = 'C'
             AND  NOT EXISTS (SELECT 1 FROM T_AP_PAYBILLSRCENTRY_LK LK WHERE B.FENTRYID=LK.FSID AND LK.FSTABLENAME='T_ER_HISBORROWENTRY'  )  ");
-			sSelect.Append(this.DataWhereSql(filterstring, "A.FORGID", "B.FCURRENCYID", "B.FBORROWDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "A.FORGID", "B.FCURRENCYID", "B.FBORROWDATE"));
 
 			sSelect.Append(" UNION ALL ");
 			// 申请单借款
@@ -308,7 +308,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FSRCCOSTID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C'  AND b.FSOURCESYSTEM = '5'  ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 		
@@ -321,7 +321,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FSRCCOSTID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C'  AND b.FSOURCESYSTEM = '5'   ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 			// 报销单付款
@@ -332,7 +332,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FSRCCOSTID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C' AND B.FSOURCESYSTEM = '5' ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 			// 报销单代付款
@@ -344,7 +344,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FSRCCOSTID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C' AND B.FSOURCESYSTEM = '5' ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 			// 核销
@@ -356,7 +356,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON B.FEXPENSEITEMID = F.FEXPID   
          WHERE B.FMATCHTYPE = '2'   ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FEXPENSEORGID", "A.FCURRENCYID", "A.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FEXPENSEORGID", "A.FCURRENCYID", "A.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 			//退款
@@ -367,7 +367,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FEXPID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C' AND B.FSOURCESYSTEM = '5' ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FSETTLEORGID", "B.FSETTLECUR", "B.FDATE"));
 
 			sSelect.Append(" UNION ALL ");
 			//报销
@@ -378,7 +378,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
          INNER JOIN V_FIN_CONTACTTYPE E ON B.FCONTACTUNITTYPE = E.FFORMID AND B.FCONTACTUNIT = E.FITEMID
          INNER JOIN T_BD_EXPENSE F ON A.FEXPID = F.FEXPID   
          WHERE B.FDOCUMENTSTATUS = 'C' ");
-			sSelect.Append(this.DataWhereSql(filterstring, "B.FEXPENSEORGID", "B.FCURRENCYID", "B.FDATE"));
+			sSelect.Append(this.DataWhereSql(filter, "B.FEXPENSEORGID", "B.FCURRENCYID", "B.FDATE"));
 
 			return sSelect.ToString();
 		}
@@ -457,17 +457,17 @@ namespace Kingdee.K3.FIN.ER.App.Report
 				result.AppendFormat(" AND F.FNUMBER <= '{0}'", ExpIDTo.Replace("'", "''"));
 			}
 			//币别
-			DynamicObject currencyID = customParameter["FCurrency"] as DynamicObject;
-			if (currencyID != null && currencyID["Id"] != null)
+			DynamicObject currency = customParameter["FCurrency"] as DynamicObject;
+			if (currency != null && currency["Id"] != null)
 			{
-				result.AppendFormat(" AND {0} = {1}", sCurrencyColumnName, currencyID["Id"]);
+				result.AppendFormat(" AND {0} = {1}", sCurrencyColumnName, currency["Id"]);
 			}
 			// 期间条件
-			DateTime startDate = DateTime.MinValue;
-			startDate = Convert.ToDateTime(customParameter["FStartDate"]);
-			DateTime beginDate = DateTimeFormatUtils.IsValidDate(startDate) ? startDate : new DateTime(1800, 1, 1);
-			startDate = Convert.ToDateTime(customParameter["FEndDate"]);
-			DateTime endDate = DateTimeFormatUtils.IsValidDate(startDate) ? startDate : new DateTime(9999, 12, 30);
+			DateTime filterDate = DateTime.MinValue;
+			filterDate = Convert.ToDateTime(customParameter["FStartDate"]);
+			DateTime beginDate = DateTimeFormatUtils.IsValidDate(filterDate) ? filterDate : new DateTime(1800, 1, 1);
+			filterDate = Convert.ToDateTime(customParameter["FEndDate"]);
+			DateTime endDate = DateTimeFormatUtils.IsValidDate(filterDate) ? filterDate : new DateTime(9999, 12, 30);
 			if (!beginDate.Equals(""))
 			{
 				result.AppendFormat(" AND {0}>=CONVERT(DATETIME,'{1}')", sDateColumnName, beginDate.ToString("yyyy-MM-dd 00:00:00"));
@@ -604,15 +604,15 @@ namespace Kingdee.K3.FIN.ER.App.Report
 		/// 列在过滤列信息中存在时，加入要显示的字段
 		/// </summary>
 		/// <param name="lstFields"></param>
-		/// <param name="str1"></param>
-		/// <param name="str2"></param>
-		protected void AddFieldByColumnInfo(List<string> lstFields, string str1, string str2)
+		/// <param name="columnKey"></param>
+		/// <param name="field"></param>
+		protected void AddFieldByColumnInfo(List<string> lstFields, string columnKey, string field)
 		{
 			foreach (ColumnField column in this.filter.FilterParameter.ColumnInfo)
 			{
-				if (StringUtils.EqualsIgnoreCase(column.Key, str1))
+				if (StringUtils.EqualsIgnoreCase(column.Key, columnKey))
 				{
-					lstFields.Add(str2);
+					lstFields.Add(field);
 					break;
 				}
 			}

@@ -120,12 +120,12 @@ namespace Kingdee.K3.FIN.ER.App.Report
             }
             string orgID = string.Empty;
             string orgName = string.Empty;
-            string expenseName = string.Empty;
+            string affiliationName = string.Empty;
             orgID = ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterObj["EXPENSEORGID"]) ? this.strCurrentOrgID : filterObj["EXPENSEORGID"].ToString();
             orgName = CommonFunctionReport.GetOrgsName(orgID, Context);
-            expenseName = CommonFunctionReport.GetBaseDataName(filterObj, "Affiliation");
+            affiliationName = CommonFunctionReport.GetBaseDataName(filterObj, "Affiliation");
             titles.AddTitle("FSettleOrg_H", orgName);
-            titles.AddTitle("FAffiliation_H", expenseName);
+            titles.AddTitle("FAffiliation_H", affiliationName);
             return titles;
         }
         /// <summary>
@@ -455,11 +455,11 @@ namespace Kingdee.K3.FIN.ER.App.Report
             StringBuilder sqlWhere = new StringBuilder();
             // 财务组织
             string orgID = ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterObj["EXPENSEORGID"]) ? strCurrentOrgID : filterObj["EXPENSEORGID"].ToString();
-            long valueOrgID = ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterObj["Affiliation_Id"]) ? 0 : Convert.ToInt64(filterObj["Affiliation_Id"]);
-            if (valueOrgID != 0)
+            long affiliationId = ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterObj["Affiliation_Id"]) ? 0 : Convert.ToInt64(filterObj["Affiliation_Id"]);
+            if (affiliationId != 0)
             {
                 IOrganizationService orgService = Kingdee.BOS.App.ServiceHelper.GetService<IOrganizationService>();
-                var ids = orgService.GetOrgsInAffiliation(this.Context, Convert.ToInt64(orgID), valueOrgID);
+                var ids = orgService.GetOrgsInAffiliation(this.Context, Convert.ToInt64(orgID), affiliationId);
                 // 权限过滤
                 List<long> OrgPermissionList = CommonFunction.GetPermissionOrgIdList(this.Context, this.BusinessInfo.GetForm().Id, "6e44119a58cb4a8e86f6c385e14a17ad");
                 ids = ids.FindAll(o => OrgPermissionList.Contains(o));
@@ -470,25 +470,25 @@ namespace Kingdee.K3.FIN.ER.App.Report
                 sqlWhere.AppendFormat(" AND TEMP.FCOSTORGID in ({0})", ToIdListSql(orgID));
             }
             string contactType = ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterObj["CONTACTUNITTYPE"]) ? string.Empty : filterObj["CONTACTUNITTYPE"].ToString();
-            string FDateFrom = CommonFunctionReport.GetBaseDataNumber(filterObj, "CONTACTUNITFrom");
-            string FDateTo = CommonFunctionReport.GetBaseDataNumber(filterObj, "CONTACTUNITTo");
+            string contactUnitFrom = CommonFunctionReport.GetBaseDataNumber(filterObj, "CONTACTUNITFrom");
+            string contactUnitTo = CommonFunctionReport.GetBaseDataNumber(filterObj, "CONTACTUNITTo");
             if (!string.IsNullOrWhiteSpace(contactType))
             {
                 sqlWhere.AppendFormat(" AND TEMP.FCONTACTUNITTYPE = '{0}'", EscapeSqlString(contactType));
             }
-            if (!string.IsNullOrWhiteSpace(FDateFrom))
+            if (!string.IsNullOrWhiteSpace(contactUnitFrom))
             {
-                sqlWhere.AppendFormat(" AND d.FNUMBER >= '{0}'", EscapeSqlString(FDateFrom));
+                sqlWhere.AppendFormat(" AND d.FNUMBER >= '{0}'", EscapeSqlString(contactUnitFrom));
             }
-            if (!string.IsNullOrWhiteSpace(FDateTo))
+            if (!string.IsNullOrWhiteSpace(contactUnitTo))
             {
-                sqlWhere.AppendFormat(" AND d.FNUMBER <= '{0}'", EscapeSqlString(FDateTo));
+                sqlWhere.AppendFormat(" AND d.FNUMBER <= '{0}'", EscapeSqlString(contactUnitTo));
             }
 
-            DynamicObject FCurrencyID = filterObj["Currency"] as DynamicObject;
-            if (FCurrencyID != null && FCurrencyID["Id"] != null)
+            DynamicObject currency = filterObj["Currency"] as DynamicObject;
+            if (currency != null && currency["Id"] != null)
             {
-                sqlWhere.AppendFormat(" AND TEMP.FCURRENCYID = {0}", FCurrencyID["Id"]);
+                sqlWhere.AppendFormat(" AND TEMP.FCURRENCYID = {0}", currency["Id"]);
             }
 
             string expTypeFrom = CommonFunctionReport.GetBaseDataNumber(filterObj, "EXPIDFrom");
