@@ -70,25 +70,25 @@ namespace Kingdee.K3.FIN.ER.App.Report
         public override ReportHeader GetReportHeaders(IRptParams filter)
         {
             ReportHeader header = new ReportHeader();
-            header.AddChild("FExpenseOrg", new LocaleValue(ResManager.LoadKDString("费用承担组织", "003830000011785", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FCostDeptName", new LocaleValue(ResManager.LoadKDString("费用承担部门名称", "003830000021908", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FParentIDName", new LocaleValue(ResManager.LoadKDString("上级部门名称", "003830000021909", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FCostProduct", new LocaleValue(ResManager.LoadKDString("费用承担产品", "003830000011792", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FContactUnit", new LocaleValue(ResManager.LoadKDString("往来单位", "003830000011772", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FExpName", new LocaleValue(ResManager.LoadKDString("费用项目名称", "003830000021910", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FBillTypeID", new LocaleValue(ResManager.LoadKDString("单据类型", "003830000011774", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FBILLNO", new LocaleValue(ResManager.LoadKDString("单据编码", "015476000024278", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FCAUSA", new LocaleValue(ResManager.LoadKDString("事由", "015476000024279", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FDate", new LocaleValue(ResManager.LoadKDString("申请日期", "003830000011776", SubSystemType.FI, new object[0]), base.LocaleId), SqlStorageType.Sqldatetime, true).ColIndex = currentColIndex++;
-            header.AddChild("FMonth", new LocaleValue(ResManager.LoadKDString("申请月份", "015476000040073", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FCurrency", new LocaleValue(ResManager.LoadKDString("币别", "003830000011773", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FTravelType", new LocaleValue(ResManager.LoadKDString("差旅费类型", "015476000023229", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FDeductionType", new LocaleValue(ResManager.LoadKDString("抵扣类型", "015476000023349", SubSystemType.FI, new object[0]), base.LocaleId)).ColIndex = currentColIndex++;
-            header.AddChild("FTaxSubmitAmt", new LocaleValue(ResManager.LoadKDString("费用金额", "003830000021911", SubSystemType.FI, new object[0]), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
-            header.AddChild("FTaxAmt", new LocaleValue(ResManager.LoadKDString("税额", "003830000021912", SubSystemType.FI, new object[0]), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
-            header.AddChild("FExpenseAmount", new LocaleValue(ResManager.LoadKDString("申请报销金额", "003830000021913", SubSystemType.FI, new object[0]), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
-            header.AddChild("FExpSubmitAmount", new LocaleValue(ResManager.LoadKDString("核定报销金额", "003830000021914", SubSystemType.FI, new object[0]), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
-            header.AddChild("FExpenseAccrualAmount", new LocaleValue(ResManager.LoadKDString("核定费用金额", "015476000024245", SubSystemType.FI, new object[0]), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
+            header.AddChild("FExpenseOrg", new LocaleValue(ResManager.LoadKDString("费用承担组织", "003830000011785", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FCostDeptName", new LocaleValue(ResManager.LoadKDString("费用承担部门名称", "003830000021908", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FParentIDName", new LocaleValue(ResManager.LoadKDString("上级部门名称", "003830000021909", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FCostProduct", new LocaleValue(ResManager.LoadKDString("费用承担产品", "003830000011792", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FContactUnit", new LocaleValue(ResManager.LoadKDString("往来单位", "003830000011772", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FExpName", new LocaleValue(ResManager.LoadKDString("费用项目名称", "003830000021910", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FBillTypeID", new LocaleValue(ResManager.LoadKDString("单据类型", "003830000011774", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FBILLNO", new LocaleValue(ResManager.LoadKDString("单据编码", "015476000024278", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FCAUSA", new LocaleValue(ResManager.LoadKDString("事由", "015476000024279", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FDate", new LocaleValue(ResManager.LoadKDString("申请日期", "003830000011776", SubSystemType.FI), base.LocaleId), SqlStorageType.Sqldatetime, true).ColIndex = currentColIndex++;
+            header.AddChild("FMonth", new LocaleValue(ResManager.LoadKDString("申请月份", "015476000040073", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FCurrency", new LocaleValue(ResManager.LoadKDString("币别", "003830000011773", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FTravelType", new LocaleValue(ResManager.LoadKDString("差旅费类型", "015476000023229", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FDeductionType", new LocaleValue(ResManager.LoadKDString("抵扣类型", "015476000023349", SubSystemType.FI), base.LocaleId)).ColIndex = currentColIndex++;
+            header.AddChild("FTaxSubmitAmt", new LocaleValue(ResManager.LoadKDString("费用金额", "003830000021911", SubSystemType.FI), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
+            header.AddChild("FTaxAmt", new LocaleValue(ResManager.LoadKDString("税额", "003830000021912", SubSystemType.FI), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
+            header.AddChild("FExpenseAmount", new LocaleValue(ResManager.LoadKDString("申请报销金额", "003830000021913", SubSystemType.FI), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
+            header.AddChild("FExpSubmitAmount", new LocaleValue(ResManager.LoadKDString("核定报销金额", "003830000021914", SubSystemType.FI), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
+            header.AddChild("FExpenseAccrualAmount", new LocaleValue(ResManager.LoadKDString("核定费用金额", "015476000024245", SubSystemType.FI), base.LocaleId), SqlStorageType.SqlDecimal, true).ColIndex = currentColIndex++;
             return header;
         }
         /// <summary>

@@ -88,15 +88,15 @@ namespace Kingdee.K3.FIN.ER.App.Report
 		{
 			ReportHeader reportHeader = new ReportHeader();
 
-			reportHeader.AddChild("FCOSTORGID", new LocaleValue(ResManager.LoadKDString("费用承担组织", "003830000011785", SubSystemType.FI, new object[0]), this.LocaleId));
-			reportHeader.AddChild("FTOCONTACTUNIT", new LocaleValue(ResManager.LoadKDString("往来单位", "003830000011772", SubSystemType.FI, new object[0]), this.LocaleId));
-			reportHeader.AddChild("FCURRENCYID", new LocaleValue(ResManager.LoadKDString("币别", "003830000011773", SubSystemType.FI, new object[0]), this.LocaleId));
-			reportHeader.AddChild("FEXPENSEITEMID", new LocaleValue(ResManager.LoadKDString("费用项目", "003830000012308", SubSystemType.FI, new object[0]), this.LocaleId));
+			reportHeader.AddChild("FCOSTORGID", new LocaleValue(ResManager.LoadKDString("费用承担组织", "003830000011785", SubSystemType.FI), this.LocaleId));
+			reportHeader.AddChild("FTOCONTACTUNIT", new LocaleValue(ResManager.LoadKDString("往来单位", "003830000011772", SubSystemType.FI), this.LocaleId));
+			reportHeader.AddChild("FCURRENCYID", new LocaleValue(ResManager.LoadKDString("币别", "003830000011773", SubSystemType.FI), this.LocaleId));
+			reportHeader.AddChild("FEXPENSEITEMID", new LocaleValue(ResManager.LoadKDString("费用项目", "003830000012308", SubSystemType.FI), this.LocaleId));
 
 			// 付款金额
 			LoadPayAmtColumn(reportHeader);
 
-            reportHeader.AddChild("FTurnOverAmount", new LocaleValue(ResManager.LoadKDString("余额（付款小计-报销小计）", "0033159000039648", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+            reportHeader.AddChild("FTurnOverAmount", new LocaleValue(ResManager.LoadKDString("余额（付款小计-报销小计）", "0033159000039648", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
 			return reportHeader;
 		}
 	
@@ -221,20 +221,20 @@ namespace Kingdee.K3.FIN.ER.App.Report
 		{
             ListHeader payAmount = header.AddChild();
 		    payAmount.FieldName = "FPayAmount";
-            payAmount.Caption = new LocaleValue(ResManager.LoadKDString("付款金额", "0033159000039649", SubSystemType.FI, new object[0]), this.LocaleId);
-		    payAmount.AddChild("FPayAmtForHisBorrow", new LocaleValue(ResManager.LoadKDString("历史借款", "0033159000023912", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			payAmount.AddChild("FPayAmtForRequest", new LocaleValue(ResManager.LoadKDString("申请单借款", "0033159000023913", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			payAmount.AddChild("FPayAmtForReimb", new LocaleValue(ResManager.LoadKDString("报销付款", "0033159000023914", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			payAmount.AddChild("FPayAmtForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（付款单）", "003830000023909", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
-			payAmount.AddChild("FRefundAmount", new LocaleValue(ResManager.LoadKDString("已退款金额", "003830000012394", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			payAmount.AddChild("FPayAmtForTotal", new LocaleValue(ResManager.LoadKDString("付款小计", "0033159000023915", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+            payAmount.Caption = new LocaleValue(ResManager.LoadKDString("付款金额", "0033159000039649", SubSystemType.FI), this.LocaleId);
+		    payAmount.AddChild("FPayAmtForHisBorrow", new LocaleValue(ResManager.LoadKDString("历史借款", "0033159000023912", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForRequest", new LocaleValue(ResManager.LoadKDString("申请单借款", "0033159000023913", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForReimb", new LocaleValue(ResManager.LoadKDString("报销付款", "0033159000023914", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（付款单）", "003830000023909", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+			payAmount.AddChild("FRefundAmount", new LocaleValue(ResManager.LoadKDString("已退款金额", "003830000012394", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			payAmount.AddChild("FPayAmtForTotal", new LocaleValue(ResManager.LoadKDString("付款小计", "0033159000023915", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
 
             ListHeader reimbAmount = header.AddChild();
 		    reimbAmount.FieldName = "FreimbAmount";
-            reimbAmount.Caption = new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI, new object[0]), this.LocaleId);
-			reimbAmount.AddChild("FReimburseAmount", new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
-			reimbAmount.AddChild("FReimbForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（报销单）", "0033159000023917", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
-			reimbAmount.AddChild("FReimbAmtForTotal", new LocaleValue(ResManager.LoadKDString("报销小计", "0033159000023918", SubSystemType.FI, new object[0]), this.LocaleId), SqlStorageType.SqlNumeric, true);
+            reimbAmount.Caption = new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI), this.LocaleId);
+			reimbAmount.AddChild("FReimburseAmount", new LocaleValue(ResManager.LoadKDString("报销金额", "0033159000039656", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true);
+			reimbAmount.AddChild("FReimbForOffset", new LocaleValue(ResManager.LoadKDString("尾差核销（报销单）", "0033159000023917", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true).Width = 200;
+			reimbAmount.AddChild("FReimbAmtForTotal", new LocaleValue(ResManager.LoadKDString("报销小计", "0033159000023918", SubSystemType.FI), this.LocaleId), SqlStorageType.SqlNumeric, true);
 		}
 
 		#region 临时表清洗数据
