@@ -169,25 +169,31 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
             IDBService dbService = ServiceHelper.GetService<IDBService>();
             string tmpAnalysisTblName = dbService.CreateTemporaryTableName(this.Context);
-            using (var scope = new SessionScope())
+            try
             {
-                string balFieldList = string.Empty;
-                foreach (int key in this.balanceDct.Keys)
+                using (var scope = new SessionScope())
                 {
-                    string balField = $"FBALANCE{key + 1}AMT";
-                    balFieldList += $"{balField},";
+                    string balFieldList = string.Empty;
+                    foreach (int key in this.balanceDct.Keys)
+                    {
+                        string balField = $"FBALANCE{key + 1}AMT";
+                        balFieldList += $"{balField},";
+                    }
+                    string tmpTableName = "";
+                    tmpTableName = DBUtils.CreateSessionTemplateTable(Context, "TM_ER_ExpenseRequest", _ExpenseRequestTempTableDML);
+                    this.GetCreateTmpAnalysisTblNameSql(tmpAnalysisTblName);
+                    this.GetExpenseRequestAndHisSql(tmpTableName, filter);
+
+                    this.GetBalanceAmountByFilter(tmpTableName, filter);
+
+                    this.GetCalculateAgingSql(tmpTableName, tmpAnalysisTblName, filter, balFieldList, orderBy);
+
+                    this.GetReportSql(tableName, tmpAnalysisTblName, orderBy, balFieldList);
+                    DBUtils.DropSessionTemplateTable(Context, tmpTableName);
                 }
-                string tmpTableName = "";
-                tmpTableName = DBUtils.CreateSessionTemplateTable(Context, "TM_ER_ExpenseRequest", _ExpenseRequestTempTableDML);
-                this.GetCreateTmpAnalysisTblNameSql(tmpAnalysisTblName);
-                this.GetExpenseRequestAndHisSql(tmpTableName, filter);
-
-                this.GetBalanceAmountByFilter(tmpTableName, filter);
-
-                this.GetCalculateAgingSql(tmpTableName, tmpAnalysisTblName, filter, balFieldList, orderBy);
-
-                this.GetReportSql(tableName, tmpAnalysisTblName, orderBy, balFieldList);
-                DBUtils.DropSessionTemplateTable(Context, tmpTableName);
+            }
+            finally
+            {
                 CommonFunction.DropTempTable(Context, new string[] { tmpAnalysisTblName }, true);
             }
         }
@@ -778,7 +784,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
                 var orgLs = orgservice.GetOrgsInAffiliation(this.Context, Convert.ToInt64(orgsID), affiliationId);
                 var OrgPermissionList = CommonFunction.GetPermissionOrgIdList(this.Context, BusinessInfo.GetForm().Id, "6e44119a58cb4a8e86f6c385e14a17ad");
                 orgLs = orgLs.FindAll(o => OrgPermissionList.Contains(o)); 
-                tempStr.AppendFormat(" AND FCOSTORGID_M.FORGID in ({0})", string.Join(",", orgLs));
+                tempStr.AppendFormat(" AND FCOSTORGID_M.FORGID in ({0})", orgLs.Count == 0 ? "0" : string.Join(",", orgLs));
             }
             else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(orgsID))
             {

@@ -383,7 +383,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
                 lstOrgIds = lstOrgIds.FindAll(o => OrgPermissionList.Contains(o));
 
                 // 主组织拼接
-                where.AppendFormat(" AND FEXPENSEORG.FORGID in ({0})", string.Join(",", lstOrgIds));
+                where.AppendFormat(" AND FEXPENSEORG.FORGID in ({0})", lstOrgIds.Count == 0 ? "0" : string.Join(",", lstOrgIds));
             }
             else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(sExpOrgID))
             {

@@ -127,13 +127,19 @@ namespace Kingdee.K3.FIN.ER.App.Report
                                                 DATATYPE char(1))", expenseTempTable);
             CommonFunction.CreateTempTable(this.Context, createExpenseTempTableSql);
 
-            using (SessionScope ss = new SessionScope())
+            try
             {
-                ExportToTEmpTable(this.Context, filter, expenseTempTable);
-                TransTmpTableToRptTable(this.Context, expenseTempTable, tableName);
+                using (SessionScope ss = new SessionScope())
+                {
+                    ExportToTEmpTable(this.Context, filter, expenseTempTable);
+                    TransTmpTableToRptTable(this.Context, expenseTempTable, tableName);
+                }
             }
-            // 删除临时表
-            CommonFunction.DropTempTable(this.Context, expenseTempTable, true);
+            finally
+            {
+                // 删除临时表
+                CommonFunction.DropTempTable(this.Context, expenseTempTable, true);
+            }
         }
         /// <summary>
         /// 将费用数据导出到临时表中

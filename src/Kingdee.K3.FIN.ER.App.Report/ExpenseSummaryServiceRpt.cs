@@ -222,7 +222,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
             if (sqlFilter != null)
             {
-                strSql.AppendFormat(" where " + sqlFilter);
+                strSql.Append(" where " + sqlFilter);
             }
             strSql.AppendFormat(" group by {0} ", GetGroupBy());
             DBUtils.Execute(ctx, strSql.ToString());

@@ -103,6 +103,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
 		public override List<SummaryField> GetSummaryColumnInfo(IRptParams filter)
 		{
 			List<SummaryField> summaryFieldList = new List<SummaryField>();
+			this.AddSummaryColumnInfo(summaryFieldList, filter, "FPayAmtForHisBorrow");
 			this.AddSummaryColumnInfo(summaryFieldList, filter, "FPayAmtForRequest");
 			this.AddSummaryColumnInfo(summaryFieldList, filter, "FPayAmtForReimb");
 			this.AddSummaryColumnInfo(summaryFieldList, filter, "FPayAmtForOffset");
@@ -146,14 +147,19 @@ namespace Kingdee.K3.FIN.ER.App.Report
 
 			CommonFunction.CreateTempTable(this.Context, strSql);
 
-			using (new SessionScope())
+			try
 			{
-				this.ExportToTEmpTable(this.Context, filter, strExpenseTempTable);
-				this.TransTmpTableToRptTable(this.Context, strExpenseTempTable, tableName);
+				using (new SessionScope())
+				{
+					this.ExportToTEmpTable(this.Context, filter, strExpenseTempTable);
+					this.TransTmpTableToRptTable(this.Context, strExpenseTempTable, tableName);
+				}
 			}
-			
-			// 清理临时表
-			CommonFunction.DropTempTable(this.Context, strExpenseTempTable, true);
+			finally
+			{
+				// 清理临时表
+				CommonFunction.DropTempTable(this.Context, strExpenseTempTable, true);
+			}
 		}
 
 		#region 辅助方法
@@ -417,7 +423,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
 				List<long> orgs = orgService.GetOrgsInAffiliation(this.Context, Convert.ToInt64(expenseOrgId), affiliationId);
 				List<long> OrgPermissionList = CommonFunction.GetPermissionOrgIdList(this.Context, this.BusinessInfo.GetForm().Id, "6e44119a58cb4a8e86f6c385e14a17ad");
 				orgs = orgs.FindAll((long o) => { return OrgPermissionList.Contains(o); });
-				result.AppendFormat(" AND {0} in ({1})", sOrgColumnName, string.Join(",", orgs));
+				result.AppendFormat(" AND {0} in ({1})", sOrgColumnName, orgs.Count == 0 ? "0" : string.Join(",", orgs));
 			}
 			else
 			{

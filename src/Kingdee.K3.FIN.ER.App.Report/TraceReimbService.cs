@@ -463,7 +463,7 @@ namespace Kingdee.K3.FIN.ER.App.Report
                 // 权限过滤
                 List<long> OrgPermissionList = CommonFunction.GetPermissionOrgIdList(this.Context, this.BusinessInfo.GetForm().Id, "6e44119a58cb4a8e86f6c385e14a17ad");
                 ids = ids.FindAll(o => OrgPermissionList.Contains(o));
-                sqlWhere.AppendFormat(" AND TEMP.FCOSTORGID in ({0})", string.Join(",", ids));
+                sqlWhere.AppendFormat(" AND TEMP.FCOSTORGID in ({0})", ids.Count == 0 ? "0" : string.Join(",", ids));
             }
             else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(orgID))
             {

@@ -273,7 +273,7 @@ namespace Kingdee.K3.FIN.ER.App.Report {
                 List<long> orgPermissionList = CommonFunction.GetPermissionOrgIdList(this.Context, this.BusinessInfo.GetForm().Id, "6e44119a58cb4a8e86f6c385e14a17ad");
                 if (orgList != null && orgPermissionList != null && orgList.Count > 0) {
                     orgList = orgList.FindAll(o => orgPermissionList.Contains(o));
-                    sbSqlWhere.AppendFormat("AND temp.FExpenseOrgId in ({0}) ", string.Join(",", orgList));
+                    sbSqlWhere.AppendFormat("AND temp.FExpenseOrgId in ({0}) ", orgList.Count == 0 ? "0" : string.Join(",", orgList));
                 }
             } else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(orgId)) {
                 sbSqlWhere.AppendFormat("AND temp.FExpenseOrgId in ({0}) ", orgId);

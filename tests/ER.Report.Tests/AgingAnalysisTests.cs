@@ -1,4 +1,5 @@
 using System.Linq;
+using MySqlConnector;
 using ReportHost;
 using Xunit;
 
@@ -51,10 +52,14 @@ namespace ER.Report.Tests
 
             Assert.Equal(new[] { "FYSQ005" }, Column(Aging(""","EXPENSEORGID":"3" """), "FBILLNO"));
             Assert.Equal(Sorted("FYSQ002", "FYSQ001", "LSJK001", "FYSQ008", "LSJK002"), Sorted(Column(Aging(""","EXPENSEORGID":"1","Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}"""), "FBILLNO")));
+            Assert.Empty(Aging(""","EXPENSEORGID":"3","Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}""").Rows);
             Assert.Equal(new[] { "FYSQ002" }, Column(Aging(""","CONTACTUNITTYPE":"BD_Supplier" """), "FBILLNO"));
             Assert.Equal(Sorted("LSJK001", "FYSQ008", "LSJK002"), Sorted(Column(Aging(""","CONTACTUNITFrom":{"Id":102,"Number":"E002","Name":"李四"},"CONTACTUNITTo":{"Id":103,"Number":"E003","Name":"王五"}"""), "FBILLNO")));
             Assert.Equal(new[] { "FYSQ002" }, Column(Aging(""","Currency":{"Id":3,"Number":"JPY","Name":"日元"}"""), "FBILLNO"));
             Assert.Equal(new[] { "LSJK001" }, Column(Aging("", ""","filterString":"FTOCONTACTUNIT = '李四'" """), "FBILLNO"));
+            long tempTables = TempTables();
+            Assert.Throws<MySqlException>(() => Aging("", ""","filterString":"FNoSuchField = 1" """));
+            Assert.Equal(tempTables, TempTables());
         }
     }
 }

@@ -39,6 +39,7 @@ namespace ER.Report.Tests
             // affiliation widens org 1 to org 2 (FYSQ002); org 3 (FYSQ005) is not permitted to user 1
             Assert.Equal(new[] { "FYSQ002", "FYSQ001", "FYSQ001", "LSJK002", "LSJK001" },
                 Column(Warn(""","WarnDate":"2024-05-31","Unbecomedue":false,"Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}"""), "FBILLNO"));
+            Assert.Empty(Warn(""","EXPENSEORGID":"3","Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}""").Rows);
             Assert.Equal(new[] { "LSJK002", "LSJK001" }, Column(Warn(""","CONTACTUNITTYPE":"BD_Empinfo","CONTACTUNITFrom":{"Id":102,"Number":"E002","Name":"李四"}"""), "FBILLNO"));
             Assert.Equal(new[] { "FYSQ001", "FYSQ001" }, Column(Warn(""","CONTACTUNITTo":{"Id":101,"Number":"E001","Name":"张三"}"""), "FBILLNO"));
             Assert.Empty(Warn(""","CONTACTUNITTYPE":"BD_Supplier" """).Rows);

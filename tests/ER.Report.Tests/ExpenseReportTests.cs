@@ -1,4 +1,5 @@
 using System.Linq;
+using MySqlConnector;
 using ReportHost;
 using Xunit;
 
@@ -77,6 +78,7 @@ namespace ER.Report.Tests
             Assert.Equal(new[] { "华南分公司/市场部/办公费:100.00", "总部/财务部/办公费:-100.00" }, Groups(Summary(""","IsHaveExpTransfer":true,"EXPIDFrom":{"Id":302,"Number":"EX02","Name":"办公费"},"EXPIDTo":{"Id":302,"Number":"EX02","Name":"办公费"} """)).Where(g => !g.EndsWith("500.00")));
             Assert.Equal(new[] { "华南分公司/市场部/差旅费:10000", "华南分公司/财务部/招待费:2000" }, Groups(Summary("", ""","filterString":"FCurrency = '日元'" """)));
             Assert.Equal(new[] { "华南分公司/财务部/招待费:2000", "总部/财务部/办公费:500.00" }, Groups(Summary("", ""","filterString":"FCostDeptName = '财务部' AND FParentIDName IS NULL" """)));
+            Assert.Equal(4, Summary("", ""","filterString":"FContactUnit <> '{张三}'" """).Rows.Count);
         }
 
         [Fact]
@@ -117,6 +119,10 @@ namespace ER.Report.Tests
 
             detail = Run("ExpenseDetailServiceRpt", filter, ""","filterString":"FCostDeptName = '财务部' AND FParentIDName IS NULL" """);
             Assert.Equal(new[] { "BXD003", "BXD001", "BXD002" }, Column(detail, "FBILLNO"));
+
+            long tempTables = TempTables();
+            Assert.Throws<MySqlException>(() => Run("ExpenseDetailServiceRpt", filter, ""","filterString":"FNoSuchField = 1" """));
+            Assert.Equal(tempTables, TempTables());
         }
     }
 }

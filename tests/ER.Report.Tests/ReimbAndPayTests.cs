@@ -1,4 +1,5 @@
 using System.Linq;
+using MySqlConnector;
 using ReportHost;
 using Xunit;
 
@@ -33,8 +34,8 @@ namespace ER.Report.Tests
             Assert.Equal(2000m, Amount(result.Rows[4], "FPayAmtForHisBorrow"));
             Assert.Equal(new[] { 250m, 600m }, new[] { "FPayAmtForHisBorrow", "FPayAmtForRequest" }.Select(k => Amount(result.Rows[5], k)));
             Assert.Equal("日元", result.Rows[0]["FCURRENCYID"]);
-            Assert.Equal(new[] { 25600m, 800m, 30m, 500m, 28120m, 13830m, 30m, 13800m, 14320m },
-                new[] { "FPayAmtForRequest", "FPayAmtForReimb", "FPayAmtForOffset", "FRefundAmount", "FPayAmtForTotal", "FReimburseAmount", "FReimbForOffset", "FReimbAmtForTotal", "FTurnOverAmount" }.Select(k => result.Totals[k]));
+            Assert.Equal(new[] { 2250m, 25600m, 800m, 30m, 500m, 28120m, 13830m, 30m, 13800m, 14320m },
+                new[] { "FPayAmtForHisBorrow", "FPayAmtForRequest", "FPayAmtForReimb", "FPayAmtForOffset", "FRefundAmount", "FPayAmtForTotal", "FReimburseAmount", "FReimbForOffset", "FReimbAmtForTotal", "FTurnOverAmount" }.Select(k => result.Totals[k]));
         }
 
         [Fact]
@@ -44,6 +45,7 @@ namespace ER.Report.Tests
                 Balances(ReimbAndPay(""","FStartDate":"2024-01-01","FEndDate":"2024-03-31" """)));
             Assert.Equal(4, ReimbAndPay(""","FEXPENSEORGID":"1" """).Rows.Count);
             Assert.Equal(6, ReimbAndPay(""","FEXPENSEORGID":"1","FAffiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}""").Rows.Count);
+            Assert.Empty(ReimbAndPay(""","FEXPENSEORGID":"3","FAffiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}""").Rows);
             Assert.Equal(2, ReimbAndPay(""","FCONTACTUNITTYPE":"BD_Supplier" """).Rows.Count);
             Assert.Equal(new[] { "总部/李四/办公费:2000.00,800.00,1200.00", "总部/王五/招待费:850.00,0.00,850.00" }, Balances(ReimbAndPay(""","FCONTACTUNITFrom":{"Id":102,"Number":"E002","Name":"李四"},"FCONTACTUNITTo":{"Id":103,"Number":"E003","Name":"王五"}""")));
             Assert.Equal(new[] { "华南分公司/差旅服务公司/招待费:0,2000,-2000", "总部/王五/招待费:850.00,0.00,850.00" }, Balances(ReimbAndPay(""","FEXPIDFrom":{"Id":303,"Number":"EX03","Name":"招待费"}""")));
@@ -60,6 +62,10 @@ namespace ER.Report.Tests
             Assert.Equal("总部", ReimbAndPay("", ""","sortString":"FCOSTORGID DESC" """).Rows[0]["FCOSTORGID"]);
             Assert.Equal(new[] { "20000", "5200.00", "2000.00", "850.00", "70.00", "0" }, Column(ReimbAndPay("", ""","sortString":"FPayAmtForTotal DESC" """), "FPayAmtForTotal"));
             Assert.Equal("-2000", Column(ReimbAndPay("", ""","sortString":"FTurnOverAmount" """), "FTurnOverAmount")[0]);
+
+            long tempTables = TempTables();
+            Assert.Throws<MySqlException>(() => ReimbAndPay("", ""","filterString":"FNoSuchField = 1" """));
+            Assert.Equal(tempTables, TempTables());
         }
     }
 }

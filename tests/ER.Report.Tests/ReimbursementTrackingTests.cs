@@ -43,6 +43,8 @@ namespace ER.Report.Tests
             Assert.Equal(new[] { "差旅服务公司/差旅费:9500,0,9500,0,0", "差旅服务公司/招待费:2000,0,2000,0,0" }, Amounts(TraceReimb(""","EXPENSEORGID":"2" """)));
             // affiliation adds org 2, not org 3 which user 1 may not see
             Assert.Equal(6, TraceReimb(""","Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}""").Rows.Count);
+            // org 3's affiliation holds no org user 1 may see
+            Assert.Empty(TraceReimb(""","EXPENSEORGID":"3","Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"}""").Rows);
             Assert.Empty(TraceReimb(""","CONTACTUNITTYPE":"BD_Supplier" """).Rows);
             Assert.Equal(new[] { "李四/办公费:800.00,0.00,0.00,0.00,800.00" }, Amounts(TraceReimb(""","CONTACTUNITFrom":{"Id":102,"Number":"E002","Name":"李四"}""")));
             Assert.Equal(3, TraceReimb(""","CONTACTUNITTo":{"Id":101,"Number":"E001","Name":"张三"}""").Rows.Count);

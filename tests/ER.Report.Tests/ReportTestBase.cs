@@ -52,6 +52,12 @@ namespace ER.Report.Tests
             return items.OrderBy(i => i, StringComparer.Ordinal).ToArray();
         }
 
+        /// <summary>The temporary tables in the database, which a failed report must not leave behind</summary>
+        protected static long TempTables()
+        {
+            return Convert.ToInt64(DBUtils.ExecuteDynamicObject(null, "SELECT COUNT(*) AS FCOUNT FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name LIKE 'TMP%'")[0]["FCOUNT"]);
+        }
+
         protected static decimal Amount(DynamicObject row, string key)
         {
             return Convert.ToDecimal(row[key]);

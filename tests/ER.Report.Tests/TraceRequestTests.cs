@@ -52,6 +52,7 @@ namespace ER.Report.Tests
 
             Assert.Equal(new[] { "FYSQ001", "FYSQ001", "LSJK001", "FYSQ002" }, Column(result, "FBillNo"));
             Assert.Equal("财务关系", result.Titles[1].Value);
+            Assert.Empty(Trace(""" "EXPENSEORGID":"3","Affiliation":{"Id":1,"Number":"AF01","Name":"财务关系"} """).Rows);
         }
 
         [Fact]
